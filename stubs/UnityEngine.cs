@@ -52,10 +52,11 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool _active = true;
-        public GameObject(string name = "GameObject")
+        public GameObject(string name = "GameObject", params Type[] components)
         {
             this.name = name;
-            AddComponent(typeof(Transform));
+            AddComponent(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
+            foreach (Type t in components) if (t != typeof(RectTransform)) AddComponent(t);
             Engine.Objects.Add(this);
         }
         public Transform transform { get { return (Transform)components[0]; } }
@@ -94,6 +95,7 @@ namespace UnityEngine
         public Component GetComponent(Type t) { return gameObject.GetComponent(t); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent) { T c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
@@ -231,6 +233,7 @@ namespace UnityEngine
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public float magnitude { get { return (float)Math.Sqrt(sqrMagnitude); } }
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+        public void Normalize() { this = normalized; }
         public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
         public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
@@ -276,6 +279,8 @@ namespace UnityEngine
         public static float Min(float a, float b) { return Math.Min(a, b); }
         public static int Min(int a, int b) { return Math.Min(a, b); }
         public static float Abs(float a) { return Math.Abs(a); }
+        public static int Abs(int a) { return Math.Abs(a); }
+        public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
         public static float Clamp(float v, float lo, float hi) { return v < lo ? lo : v > hi ? hi : v; }
         public static int Clamp(int v, int lo, int hi) { return v < lo ? lo : v > hi ? hi : v; }
         public static int RoundToInt(float f) { return (int)Math.Round(f, MidpointRounding.ToEven); }
@@ -327,8 +332,27 @@ namespace UnityEngine
         public Vector3 velocity, angularVelocity, position;
         public Quaternion rotation;
         public void WakeUp() { }
+        public bool IsSleeping() { return velocity.sqrMagnitude < 1e-4f && angularVelocity.sqrMagnitude < 1e-4f; }
     }
-    public class Collider : Component { public bool enabled = true, isTrigger; }
+    public class Collider : Component
+    {
+        public bool enabled = true, isTrigger;
+        public Vector3 size = new Vector3(1f, 1f, 1f);
+        public Bounds bounds { get { return new Bounds(transform.position + new Vector3(0f, size.y * 0.5f, 0f), size); } }
+    }
+    public struct Bounds
+    {
+        public Vector3 center, size;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 extents { get { return size * 0.5f; } }
+        public Vector3 min { get { return center - extents; } }
+        public Vector3 max { get { return center + extents; } }
+        public void Expand(float amount) { size += new Vector3(amount, amount, amount); }
+        public bool Intersects(Bounds o)
+        {
+            return min.x <= o.max.x && max.x >= o.min.x && min.y <= o.max.y && max.y >= o.min.y && min.z <= o.max.z && max.z >= o.min.z;
+        }
+    }
     public struct AnimatorStateInfo { public int fullPathHash; }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public class AnimatorControllerParameter { public string name; public AnimatorControllerParameterType type; }
@@ -341,11 +365,13 @@ namespace UnityEngine
         public bool GetBool(string n) { return _values.TryGetValue(n, out object v) && (bool)v; }
         public void SetBool(string n, bool v) { _values[n] = v; }
         public void SetTrigger(string n) { _values[n] = true; }
+        public void ResetTrigger(string n) { _values.Remove(n); }
+        public void Rebind() { _values.Clear(); }
         public void Update(float dt) { }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public struct RaycastHit { public Vector3 point; public float distance; public Collider collider; }
+    public struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; }
     public static class LayerMask { public static int GetMask(params string[] names) { return (1 << names.Length) - 1; } }
 
     /// <summary>The world is a flat ground plane at height 0 with nothing standing on it.</summary>
@@ -357,7 +383,7 @@ namespace UnityEngine
         {
             hit = new RaycastHit();
             if (dir.y >= 0f || o.y < 0f || o.y / -dir.y > max) return false;
-            hit.distance = o.y / -dir.y; hit.point = o + dir * hit.distance; hit.point.y = 0f;
+            hit.distance = o.y / -dir.y; hit.point = o + dir * hit.distance; hit.point.y = 0f; hit.normal = Vector3.up;
             return true;
         }
         public static int RaycastNonAlloc(Vector3 o, Vector3 dir, RaycastHit[] hits, float max, int mask, QueryTriggerInteraction q)
@@ -408,5 +434,17 @@ namespace UnityEngine.InputSystem
         public ButtonControl selectButton { get; } = new ButtonControl();
         public ButtonControl leftStickButton { get; } = new ButtonControl();
         public ButtonControl rightStickButton { get; } = new ButtonControl();
+    }
+}
+
+namespace UnityEngine.UI
+{
+    /// <summary>A drawn UI element with a tint.</summary>
+    public class Graphic : Behaviour { public Color color { get; set; } = Color.white; }
+    public class Image : Graphic { }
+    public class Text : Graphic
+    {
+        public string text { get; set; } = "";
+        public int fontSize { get; set; } = 14;
     }
 }
