@@ -111,7 +111,7 @@ public class ZNet : MonoBehaviour
 }
 
 /// <summary>Calls RPC handlers by name, with the sending peer's id first.</summary>
-public class RpcHandlers
+internal class RpcHandlers
 {
     readonly Dictionary<int, Delegate> m_handlers = new Dictionary<int, Delegate>();
     internal void Register(string name, Delegate handler) { m_handlers[name.GetStableHashCode()] = handler; }
