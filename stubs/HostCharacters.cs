@@ -76,6 +76,9 @@ public class SEMan { List<object> m_statusEffects = new List<object>(); public v
 
 public class Humanoid : Character
 {
+    /// <summary>The item held in the right hand; null means bare hands.</summary>
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath() { base.OnDeath(); }
 }
