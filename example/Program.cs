@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
-var world = new GameObject("World", typeof(ZNet), typeof(Game), typeof(Hud), typeof(EnemyHud), typeof(MessageHud), typeof(ZoneSystem));
+new GameObject("World", typeof(ZNet), typeof(Game), typeof(Hud), typeof(EnemyHud), typeof(MessageHud), typeof(ZoneSystem));
 var playerObject = new GameObject("Player", typeof(ZNetView));
 var player = playerObject.AddComponent<Player>();
 player.m_playerID = 42; player.m_playerName = "Player";
