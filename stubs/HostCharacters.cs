@@ -30,6 +30,7 @@ public class Character : MonoBehaviour
     {
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
+        gameObject.layer = LayerMask.NameToLayer("character");
     }
 
     /// <summary>Moves the character along its move direction at its speed.</summary>

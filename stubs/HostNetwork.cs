@@ -174,8 +174,15 @@ public class ZNetScene : MonoBehaviour
     bool IsAreaReady(Vector3 point) { return true; }
 }
 
-/// <summary>Sends a networked object's transform; the plug-in only switches it on and off.</summary>
-public class ZSyncTransform : MonoBehaviour { }
+/// <summary>While enabled, writes its object's position into the object's ZDO each frame.</summary>
+public class ZSyncTransform : MonoBehaviour
+{
+    void LateUpdate()
+    {
+        ZNetView nv = GetComponent<ZNetView>();
+        if (nv != null && nv.IsValid()) nv.GetZDO().SetPosition(transform.position);
+    }
+}
 
 /// <summary>Sets animation values on the object's animator.</summary>
 public class ZSyncAnimation : MonoBehaviour

@@ -1,6 +1,8 @@
 // Stand-in for the game engine (UnityEngine): a plain object/component model, vector maths,
-// a flat ground plane for physics queries, immediate-mode GUI measuring, a gamepad (InputSystem) whose
-// buttons a caller presses, and a frame loop (Engine.Frame) that plays the engine's part for the example and the tests. Called members only.
+// a flat ground plane and the scene's collider boxes (by layer) for physics queries, destruction
+// at the end of the frame, immediate-mode GUI measuring, a gamepad (InputSystem) whose buttons a
+// caller presses, and a frame loop (Engine.Frame) that plays the engine's part for the example and
+// the tests. Called members only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,7 +36,9 @@ namespace UnityEngine
                 if (!(c is Transform)) go.AddComponent(c.GetType());
             return go;
         }
-        public static void Destroy(Object o)
+        /// <summary>As in the engine, the object goes at the end of the frame.</summary>
+        public static void Destroy(Object o) { if (o != null) Engine.Doomed.Add(o); }
+        internal static void DestroyNow(Object o)
         {
             if (o is GameObject go) { foreach (Component c in go.components) c.destroyed = true; Engine.Objects.Remove(go); }
             if (o != null) o.destroyed = true;
@@ -59,6 +63,7 @@ namespace UnityEngine
             foreach (Type t in components) if (t != typeof(RectTransform)) AddComponent(t);
             Engine.Objects.Add(this);
         }
+        public int layer;
         public Transform transform { get { return (Transform)components[0]; } }
         public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return _active; } }
@@ -179,6 +184,7 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
+        internal static readonly List<Object> Doomed = new List<Object>();
 
         static IEnumerable<MonoBehaviour> Live()
         {
@@ -198,6 +204,8 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Live())
                 foreach (IEnumerator r in b.routines.ToList()) if (!r.MoveNext()) b.routines.Remove(r);
             foreach (MonoBehaviour b in Live()) b.Call("LateUpdate");
+            foreach (Object o in Doomed.ToList()) Object.DestroyNow(o);
+            Doomed.Clear();
             GUI.Drawn.Clear();
             Event.current = new Event { type = EventType.Repaint };
             foreach (MonoBehaviour b in Live()) b.Call("OnGUI");
@@ -205,7 +213,7 @@ namespace UnityEngine
         }
 
         /// <summary>Forgets every object and restarts the clock.</summary>
-        public static void Reset() { Objects.Clear(); Time.frameCount = 0; Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f; }
+        public static void Reset() { Objects.Clear(); Doomed.Clear(); Time.frameCount = 0; Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f; }
     }
 
     public static class Time
@@ -295,7 +303,10 @@ namespace UnityEngine
         public static float Range(float lo, float hi) { return lo + (hi - lo) * value; }
     }
 
-    public enum KeyCode { None, H = 104 }
+    public enum KeyCode
+    {
+        None, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
+    }
     public enum FontStyle { Normal, Bold }
     public enum EventType { Layout = 8, Repaint = 7 }
     public class Event { public static Event current; public EventType type; }
@@ -372,23 +383,69 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; }
-    public static class LayerMask { public static int GetMask(params string[] names) { return (1 << names.Length) - 1; } }
+    /// <summary>Layers by name: the engine's eight first, then each of the host's layers as it is first named.</summary>
+    public static class LayerMask
+    {
+        static readonly List<string> Names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
+        public static int NameToLayer(string name) { if (!Names.Contains(name)) Names.Add(name); return Names.IndexOf(name); }
+        public static int GetMask(params string[] names) { return names.Aggregate(0, (m, n) => m | 1 << NameToLayer(n)); }
+    }
 
-    /// <summary>The world is a flat ground plane at height 0 with nothing standing on it.</summary>
+    /// <summary>The world is a flat ground plane at height 0; the scene's colliders stand on it as boxes (their bounds).</summary>
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
         static readonly HashSet<(Collider, Collider)> Ignored = new HashSet<(Collider, Collider)>();
+
+        /// <summary>Every hit along the ray within max, the ground first, then the colliders on the mask's layers in scene order.</summary>
+        static IEnumerable<RaycastHit> Hits(Vector3 o, Vector3 dir, float max, int mask, QueryTriggerInteraction q)
+        {
+            if (dir.y < 0f && o.y >= 0f && o.y / -dir.y <= max)
+            {
+                var g = new RaycastHit { distance = o.y / -dir.y, normal = Vector3.up };
+                g.point = o + dir * g.distance; g.point.y = 0f;
+                yield return g;
+            }
+            foreach (Collider c in Engine.Objects.ToList().Where(go => !go.destroyed && go.activeInHierarchy).SelectMany(go => go.components.OfType<Collider>()))
+            {
+                if (c.destroyed || !c.enabled || (mask & 1 << c.gameObject.layer) == 0 || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
+                if (Enters(c.bounds, o, dir, out float t, out Vector3 n) && t <= max)
+                    yield return new RaycastHit { point = o + dir * t, normal = n, distance = t, collider = c };
+            }
+        }
+
+        /// <summary>Where a ray from outside the box enters it, and the face it crosses there; a ray that starts inside misses.</summary>
+        static bool Enters(Bounds b, Vector3 o, Vector3 dir, out float near, out Vector3 normal)
+        {
+            float[] org = { o.x, o.y, o.z }, d = { dir.x, dir.y, dir.z }, lo = { b.min.x, b.min.y, b.min.z }, hi = { b.max.x, b.max.y, b.max.z };
+            float far = float.MaxValue;
+            near = float.MinValue; normal = Vector3.zero;
+            for (int a = 0; a < 3; a++)
+            {
+                if (Math.Abs(d[a]) < 1e-8f) { if (org[a] < lo[a] || org[a] > hi[a]) return false; continue; }
+                float t1 = (lo[a] - org[a]) / d[a], t2 = (hi[a] - org[a]) / d[a];
+                if (Math.Min(t1, t2) > near)
+                {
+                    near = Math.Min(t1, t2);
+                    float s = d[a] > 0f ? -1f : 1f;
+                    normal = new Vector3(a == 0 ? s : 0f, a == 1 ? s : 0f, a == 2 ? s : 0f);
+                }
+                far = Math.Min(far, Math.Max(t1, t2));
+            }
+            return near >= 0f && near <= far;
+        }
+
         public static bool Raycast(Vector3 o, Vector3 dir, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            hit = new RaycastHit();
-            if (dir.y >= 0f || o.y < 0f || o.y / -dir.y > max) return false;
-            hit.distance = o.y / -dir.y; hit.point = o + dir * hit.distance; hit.point.y = 0f; hit.normal = Vector3.up;
-            return true;
+            var all = Hits(o, dir, max, mask, q).OrderBy(h => h.distance).ToList();
+            hit = all.FirstOrDefault();
+            return all.Count > 0;
         }
         public static int RaycastNonAlloc(Vector3 o, Vector3 dir, RaycastHit[] hits, float max, int mask, QueryTriggerInteraction q)
         {
-            return Raycast(o, dir, out hits[0], max, mask, q) ? 1 : 0;
+            int n = 0;
+            foreach (RaycastHit h in Hits(o, dir, max, mask, q)) { if (n == hits.Length) break; hits[n++] = h; }
+            return n;
         }
         public static bool Linecast(Vector3 a, Vector3 b, int mask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Math.Min(a.y, b.y) < 0f; }
         public static bool CheckCapsule(Vector3 a, Vector3 b, float r, int mask, QueryTriggerInteraction q) { return Math.Min(a.y, b.y) - r < 0f; }
