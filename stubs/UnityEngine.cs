@@ -212,8 +212,8 @@ namespace UnityEngine
             Event.current = null;
         }
 
-        /// <summary>Forgets every object and restarts the clock.</summary>
-        public static void Reset() { Objects.Clear(); Doomed.Clear(); Time.frameCount = 0; Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f; }
+        /// <summary>Unloads the scene: every object is destroyed at once; as in the engine, the clock runs on.</summary>
+        public static void Reset() { foreach (GameObject g in Objects.ToList()) Object.DestroyNow(g); Doomed.Clear(); }
     }
 
     public static class Time
