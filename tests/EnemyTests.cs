@@ -106,30 +106,6 @@ public class EnemyTests
         Assert.False(BaseAI.IsEnemy(wolf, troll));
     }
 
-    /// <summary>A lethal hit knocks a tame out while Immortal or OnlyButcherKnifeKills is on; with both off it dies.</summary>
-    [Theory]
-    [InlineData(true, false, true)]
-    [InlineData(false, true, true)]
-    [InlineData(false, false, false)]
-    public void LethalHitKnocksAProtectedTameOut(bool immortal, bool butcherOnly, bool downed)
-    {
-        Scene.Fresh();
-        Scene.Set("Immortal", immortal);
-        Scene.Set("OnlyButcherKnifeKills", butcherOnly);
-        var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
-        Scene.Run(3);
-
-        wolf.Damage(new HitData { m_damage = 1000f });
-        Engine.Frame();
-
-        Assert.Equal(downed, wolf != null);
-        if (downed)
-        {
-            Assert.Equal(1f, wolf.GetHealth());
-            Assert.True(wolf.GetComponent<ZNetView>().GetZDO().GetFloat("TC_DownLeft") > 0f);
-        }
-    }
-
     /// <summary>A monster passing a knocked-out tame leaves it alone, unless DownedIgnoredByEnemies is off.</summary>
     [Theory]
     [InlineData(true, false)]

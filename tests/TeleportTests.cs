@@ -86,17 +86,23 @@ public class TeleportTests
     /// <summary>A follower fighting a wild creature is only teleported when the player is beyond CombatTeleportDistance.</summary>
     [Theory]
     [InlineData(90f, false)]
-    [InlineData(50f, true)]
+    [InlineData(45f, true)]
     public void FightingFollowerStaysUnderCombatTeleportDistance(float combatDistance, bool teleported)
     {
         var player = Scene.Fresh();
+        Scene.Set("PassiveUntilProvoked", false);
         Scene.Set("CombatTeleportDistance", combatDistance);
-        var wolf = Follower(player, new Vector3(60, 0, 0));
-        var boar = new GameObject("Boar", typeof(ZNetView), typeof(Collider)).AddComponent<Character>();
-        boar.transform.position = new Vector3(61.5f, 0, 0);
-        boar.m_health = 1e6f;
-        boar.gameObject.AddComponent<MonsterAI>().m_damage = 0f;
+        var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
+        var troll = new GameObject("Troll", typeof(ZNetView)).AddComponent<Character>();
+        troll.m_health = 10000f;
+        troll.transform.position = new Vector3(6, 0, 6);
+        Scene.Run(20);
+        ZInput.PressKey(KeyCode.H);
+        Engine.Frame();
+        Assert.Same(troll, wolf.GetComponent<MonsterAI>().GetTargetCreature());
 
-        Assert.Equal(teleported, ArrivesNear(wolf, player, 60));
+        player.transform.position = new Vector3(-46, 0, 0);
+
+        Assert.Equal(teleported, ArrivesNear(wolf, player, 20));
     }
 }

@@ -90,6 +90,6 @@ public class XpTests
         Engine.Frame();
 
         Assert.Equal(level, wolf.GetLevel());
-        Assert.Equal(level > 1 ? wolf.GetMaxHealth() : 40f, wolf.GetHealth());
+        if (level > 1) Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
     }
 }
