@@ -3,14 +3,6 @@ using Xunit;
 
 public class FollowingTests
 {
-    // A tame the player told to follow by using it, as the host's interact key does.
-    static Character Follower(Player player, Vector3 at)
-    {
-        var wolf = Scene.Tame("Wolf", at);
-        wolf.GetComponent<Tameable>().Interact(player, false, false);
-        return wolf;
-    }
-
     static float Flat(Character c, Player p)
     {
         Vector3 d = c.transform.position - p.transform.position;
@@ -23,7 +15,7 @@ public class FollowingTests
     public void FollowerStopsAtTheStopDistance()
     {
         var player = Scene.Fresh();
-        var wolf = Follower(player, new Vector3(12, 0, 0));
+        var wolf = Scene.Follower(player, new Vector3(12, 0, 0));
 
         Scene.Run(80);
 
@@ -40,7 +32,7 @@ public class FollowingTests
         var player = Scene.Fresh();
         Scene.Set("FollowStopDistance", stopSetting);
         player.transform.position = new Vector3(0, playerY, 0);
-        var wolf = Follower(player, new Vector3(12, wolfY, 0));
+        var wolf = Scene.Follower(player, new Vector3(12, wolfY, 0));
 
         Scene.Run(80);
 
@@ -56,7 +48,7 @@ public class FollowingTests
         var player = Scene.Fresh();
         Scene.Set("FollowStopDistance", stopSetting);
         Scene.Set("FollowResumeDistance", resumeSetting);
-        var wolf = Follower(player, new Vector3(14, 0, 0));
+        var wolf = Scene.Follower(player, new Vector3(14, 0, 0));
         Scene.Run(80);
         Vector3 waiting = wolf.transform.position;
 

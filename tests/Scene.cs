@@ -48,6 +48,14 @@ static class Scene
         return character;
     }
 
+    /// <summary>A tame the player told to follow by using it, as the host's interact key does.</summary>
+    public static Character Follower(Player player, Vector3 at)
+    {
+        var wolf = Tame("Wolf", at);
+        wolf.GetComponent<Tameable>().Interact(player, false, false);
+        return wolf;
+    }
+
     public static void Run(int frames) { for (int i = 0; i < frames; i++) Engine.Frame(); }
 
     public static GameObject FollowTarget(Character c) { return c.GetComponent<MonsterAI>().GetFollowTarget(); }

@@ -115,17 +115,25 @@ public class SingleTameTests
         Assert.EndsWith("\n[<color=yellow><b>" + keys + "</b></color>] All follow / stay", wolf.GetComponent<Tameable>().GetHoverText());
     }
 
+    /// <summary>An untamed boar being tamed (600 s in all) with the given time left.</summary>
+    static Tameable Taming(float left, float fedDuration = 600f)
+    {
+        var boar = Scene.Tame("Boar", new Vector3(4, 0, 0));
+        boar.SetTamed(false);
+        var tameable = boar.GetComponent<Tameable>();
+        tameable.m_tamingTime = 600f;
+        tameable.m_fedDuration = fedDuration;
+        Scene.Run(5);
+        boar.GetComponent<ZNetView>().GetZDO().Set("TameTimeLeft", left);
+        return tameable;
+    }
+
     /// <summary>An untamed creature being tamed shows the time left, the total and the progress.</summary>
     [Fact]
     public void TamingTimerShowsTimeLeftAndProgress()
     {
         Scene.Fresh();
-        var boar = Scene.Tame("Boar", new Vector3(4, 0, 0));
-        boar.SetTamed(false);
-        var tameable = boar.GetComponent<Tameable>();
-        tameable.m_tamingTime = 600f;
-        Scene.Run(5);
-        boar.GetComponent<ZNetView>().GetZDO().Set("TameTimeLeft", 450f);
+        var tameable = Taming(450f);
 
         Assert.Equal("Boar\nTaming: <color=yellow>7:30</color> / 10:00  (25%)", tameable.GetHoverText());
     }
@@ -135,13 +143,7 @@ public class SingleTameTests
     public void TamingTimerSaysPausedWhileHungry()
     {
         Scene.Fresh();
-        var boar = Scene.Tame("Boar", new Vector3(4, 0, 0));
-        boar.SetTamed(false);
-        var tameable = boar.GetComponent<Tameable>();
-        tameable.m_tamingTime = 600f;
-        tameable.m_fedDuration = 0.1f;
-        Scene.Run(5);
-        boar.GetComponent<ZNetView>().GetZDO().Set("TameTimeLeft", 300f);
+        var tameable = Taming(300f, 0.1f);
 
         Assert.EndsWith("(50%)\n<color=orange>Paused - hungry, feed it!</color>", tameable.GetHoverText());
     }
@@ -155,12 +157,7 @@ public class SingleTameTests
     {
         Scene.Fresh();
         Scene.Set("ShowTimer", showTimer);
-        var boar = Scene.Tame("Boar", new Vector3(4, 0, 0));
-        boar.SetTamed(false);
-        var tameable = boar.GetComponent<Tameable>();
-        tameable.m_tamingTime = 600f;
-        Scene.Run(5);
-        boar.GetComponent<ZNetView>().GetZDO().Set("TameTimeLeft", left);
+        var tameable = Taming(left);
 
         Assert.Equal("Boar", tameable.GetHoverText());
     }

@@ -3,14 +3,6 @@ using Xunit;
 
 public class TeleportTests
 {
-    // A tame the player told to follow by using it, as the host's interact key does.
-    static Character Follower(Player player, Vector3 at)
-    {
-        var wolf = Scene.Tame("Wolf", at);
-        wolf.GetComponent<Tameable>().Interact(player, false, false);
-        return wolf;
-    }
-
     // Plays frames until the tame is within 10 m of the player (a walk could not get it there in
     // one frame); false if it never is.
     static bool ArrivesNear(Character c, Player p, int frames)
@@ -32,7 +24,7 @@ public class TeleportTests
         var player = Scene.Fresh();
         Scene.Set("BehindDistance", behind);
         player.transform.rotation = Quaternion.Euler(0, yaw, 0);
-        var wolf = Follower(player, new Vector3(50, 0, 50));
+        var wolf = Scene.Follower(player, new Vector3(50, 0, 50));
 
         Assert.True(ArrivesNear(wolf, player, 20));
 
@@ -49,7 +41,7 @@ public class TeleportTests
         var player = Scene.Fresh();
         Scene.Set("TeleportDistance", limit);
         Scene.Set("TeleportEnabled", enabled);
-        var wolf = Follower(player, new Vector3(30, 0, 0));
+        var wolf = Scene.Follower(player, new Vector3(30, 0, 0));
 
         Assert.Equal(teleported, ArrivesNear(wolf, player, 20));
     }
@@ -60,7 +52,7 @@ public class TeleportTests
     {
         var player = Scene.Fresh();
         Scene.Set("StuckSeconds", 5f);
-        var wolf = Follower(player, new Vector3(20, 0, 0));
+        var wolf = Scene.Follower(player, new Vector3(20, 0, 0));
         wolf.m_speed = 0f;
 
         Assert.False(ArrivesNear(wolf, player, 70));
@@ -76,7 +68,7 @@ public class TeleportTests
         var player = Scene.Fresh();
         Scene.Set("StuckSeconds", 60f);
         Scene.Set("NoTeleportNear", noTeleportNear);
-        var wolf = Follower(player, new Vector3(30, 0, 0));
+        var wolf = Scene.Follower(player, new Vector3(30, 0, 0));
         wolf.m_speed = 0f;
 
         Assert.False(ArrivesNear(wolf, player, 100));
