@@ -32,8 +32,6 @@ public class EnemyHudTests
         return p;
     }
 
-    static void Follow(Character tame, Player p) { tame.GetComponent<Tameable>().Interact(p, false, false); }
-
     /// <summary>A tame that follows the local player gets its bar tinted in the player's chosen colour; others stay white.</summary>
     [Fact]
     public void FollowerBarIsTintedInTheLeadersColour()
@@ -43,7 +41,7 @@ public class EnemyHudTests
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
         Scene.Run(5);
-        Follow(wolf, player);
+        Scene.Tap(wolf, player);
         Scene.Run(40);
 
         Assert.Equal(Red, Bar(wolf));
@@ -58,7 +56,7 @@ public class EnemyHudTests
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         Scene.Run(10);
         Hud(wolf).m_healthFast.GetComponent<Image>().color = HostRed;
-        Follow(wolf, player);
+        Scene.Tap(wolf, player);
         Scene.Run(40);
         Assert.Equal(Blue, Bar(wolf));
 
@@ -77,7 +75,7 @@ public class EnemyHudTests
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         Scene.Run(10);
         Hud(wolf).m_healthFast.GetComponent<Image>().color = HostRed;
-        Follow(wolf, other);
+        Scene.Tap(wolf, other);
         Scene.Run(40);
         Assert.Equal(Green, Bar(wolf));
 
@@ -97,7 +95,7 @@ public class EnemyHudTests
         var other = OtherPlayer(9, 8);
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         Scene.Run(5);
-        Follow(wolf, other);
+        Scene.Tap(wolf, other);
         Scene.Run(60);
 
         Assert.Equal(12, player.GetComponent<ZNetView>().GetZDO().GetInt("TC_BarColor", -1));
@@ -113,8 +111,8 @@ public class EnemyHudTests
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
         Scene.Run(5);
-        Follow(wolf, player);
-        Follow(boar, other);
+        Scene.Tap(wolf, player);
+        Scene.Tap(boar, other);
         Scene.Run(60);
 
         Assert.NotEqual(Color.white, Bar(wolf));
@@ -131,7 +129,7 @@ public class EnemyHudTests
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
         Scene.Run(5);
-        Follow(wolf, player);
+        Scene.Tap(wolf, player);
         Scene.Run(40);
 
         var label = Label(wolf);
@@ -160,7 +158,7 @@ public class EnemyHudTests
         var player = Scene.Fresh();
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         Scene.Run(5);
-        Follow(wolf, player);
+        Scene.Tap(wolf, player);
         Scene.Run(40);
         Assert.NotNull(Label(wolf));
 

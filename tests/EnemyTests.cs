@@ -22,9 +22,7 @@ public class EnemyTests
     {
         var player = Scene.Fresh();
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         var troll = Wild("Troll", new Vector3(12, 0, 0), view: 1f);
         Scene.Run(10);
         Assert.Null(Target(wolf));

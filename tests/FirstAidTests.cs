@@ -46,7 +46,7 @@ public class FirstAidTests
         Scene.Set("HelpSeconds", help);
         var wolf = DownedWolf();
 
-        wolf.GetComponent<Tameable>().Interact(player, false, false);
+        Scene.Tap(wolf, player);
 
         Assert.Equal(wakes ? 0f : 10f - help, Zdo(wolf).GetFloat("TC_DownLeft"), 3);
         Assert.Equal(wakes ? 30f : 1f, wolf.GetHealth());

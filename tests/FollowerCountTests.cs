@@ -4,11 +4,6 @@ using Xunit;
 
 public class FollowerCountTests
 {
-    static void Follow(Player player, Character tame)
-    {
-        tame.GetComponent<Tameable>().Interact(player, false, false);
-    }
-
     static Rect[] Labels(string text)
     {
         return GUI.Drawn.Where(d => d.Text == text).Select(d => d.Rect).ToArray();
@@ -21,8 +16,8 @@ public class FollowerCountTests
         var player = Scene.Fresh();
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
-        Follow(player, wolf);
-        Follow(player, boar);
+        Scene.Tap(wolf, player);
+        Scene.Tap(boar, player);
         Scene.Run(10);
 
         Rect[] r = Labels("2 tame(s) following you");
@@ -31,7 +26,7 @@ public class FollowerCountTests
         Assert.Equal((15.0, 108.0), ((double)r[1].x, (double)r[1].y));
 
         Scene.Run(20);
-        Follow(player, boar);
+        Scene.Tap(boar, player);
         Scene.Run(10);
         Assert.Empty(Labels("2 tame(s) following you"));
         Assert.Equal(2, Labels("1 tame(s) following you").Length);
@@ -50,7 +45,7 @@ public class FollowerCountTests
         Scene.Set("FollowerCountAnchor", anchor);
         Scene.Set("FollowerCountX", x);
         Scene.Set("FollowerCountY", y);
-        Follow(player, Scene.Tame("Wolf", new Vector3(4, 0, 0)));
+        Scene.Tap(Scene.Tame("Wolf", new Vector3(4, 0, 0)), player);
         try
         {
             Screen.width = width; Screen.height = height;
@@ -84,7 +79,7 @@ public class FollowerCountTests
     public void HiddenWhenTheHudIsHiddenOrItIsSwitchedOff(string reason)
     {
         var player = Scene.Fresh();
-        Follow(player, Scene.Tame("Wolf", new Vector3(4, 0, 0)));
+        Scene.Tap(Scene.Tame("Wolf", new Vector3(4, 0, 0)), player);
         Scene.Run(10);
         Assert.Equal(2, Labels("1 tame(s) following you").Length);
         GameObject hudRoot = Hud.instance.GetComponentsInChildren<Transform>(true)

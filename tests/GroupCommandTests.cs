@@ -44,7 +44,7 @@ public class GroupCommandTests
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
         Scene.Run(20);
-        wolf.GetComponent<Tameable>().Interact(player, false, false);
+        Scene.Tap(wolf, player);
         Scene.Run(20);
         Assert.Same(player.gameObject, Scene.FollowTarget(wolf));
 
@@ -73,9 +73,7 @@ public class GroupCommandTests
         Assert.Equal("1 tame(s) following you", MessageHud.instance.m_centerText);
 
         Object.Destroy(near.gameObject);
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         Assert.Null(Scene.FollowTarget(stubborn));
         Assert.Null(Scene.FollowTarget(far));
         Assert.Equal("No tames in range", MessageHud.instance.m_centerText);
@@ -188,9 +186,7 @@ public class GroupCommandTests
         Assert.Equal("", MessageHud.instance.m_centerText);
 
         InventoryGui.instance.m_open = false;
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         Assert.Same(player.gameObject, Scene.FollowTarget(wolf));
     }
 }

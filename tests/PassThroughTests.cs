@@ -18,9 +18,7 @@ public class PassThroughTests
     static Character Follower(Player player, Vector3 at)
     {
         var tame = Scene.Tame("Wolf", at);
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         Assert.Same(player.gameObject, Scene.FollowTarget(tame));
         return tame;
     }

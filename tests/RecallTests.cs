@@ -3,14 +3,6 @@ using Xunit;
 
 public class RecallTests
 {
-    /// <summary>Makes every tame within the command radius follow the player with the command-all key.</summary>
-    static void CommandAll()
-    {
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
-    }
-
     static bool Snapped(Character c) { return c.GetComponent<ZNetView>().GetZDO().GetBool("TC_Snap"); }
 
     /// <summary>A follower far behind is brought to the player about a second after a portal trip.</summary>
@@ -20,7 +12,7 @@ public class RecallTests
         var player = Scene.Fresh();
         Scene.Set("TeleportEnabled", false); // only the recall may move it, not the follow teleport
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
-        CommandAll();
+        Scene.CommandAll();
         var dest = new Vector3(1000, 0, 0);
 
         Assert.True(player.TeleportTo(dest, Quaternion.identity, true));
@@ -37,8 +29,8 @@ public class RecallTests
         Scene.Set("TeleportEnabled", false);
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
-        CommandAll();
-        boar.GetComponent<Tameable>().Interact(player, false, false);
+        Scene.CommandAll();
+        Scene.Tap(boar, player);
         Assert.Null(Scene.FollowTarget(boar));
         var dest = new Vector3(1000, 0, 0);
 
@@ -60,7 +52,7 @@ public class RecallTests
         Scene.Set("TeleportEnabled", false);
         Scene.Set("RecallOnDeath", recallOnDeath);
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
-        CommandAll();
+        Scene.CommandAll();
         player.Damage(new HitData { m_damage = 1000f });
         Assert.True(player.IsDead());
         Scene.Run(20);
@@ -80,7 +72,7 @@ public class RecallTests
         var player = Scene.Fresh();
         Scene.Set("TeleportEnabled", false);
         var wolf = Scene.Tame("Wolf", new Vector3(4, 0, 0));
-        CommandAll();
+        Scene.CommandAll();
         var spawn = new Vector3(-300, 0, 0);
 
         player.transform.position = spawn;
@@ -102,7 +94,7 @@ public class RecallTests
         Scene.Set("DungeonExcluded", excluded);
         new GameObject("Prefabs", typeof(ZNetScene)).GetComponent<ZNetScene>().m_prefabs.Add(new GameObject(name));
         var tame = Scene.Tame(name, new Vector3(4, 0, 0));
-        CommandAll();
+        Scene.CommandAll();
         var dungeon = new Vector3(0, 5000, 0);
 
         player.TeleportTo(dungeon, Quaternion.identity, true);

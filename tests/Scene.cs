@@ -48,12 +48,23 @@ static class Scene
         return character;
     }
 
-    /// <summary>A tame the player told to follow by using it, as the host's interact key does.</summary>
+    /// <summary>A tap on the tame's Interact by the player, as the host's use key gives it.</summary>
+    public static void Tap(Character tame, Player player) { tame.GetComponent<Tameable>().Interact(player, false, false); }
+
+    /// <summary>A tame the player told to follow by a tap.</summary>
     public static Character Follower(Player player, Vector3 at)
     {
         var wolf = Tame("Wolf", at);
-        wolf.GetComponent<Tameable>().Interact(player, false, false);
+        Tap(wolf, player);
         return wolf;
+    }
+
+    /// <summary>Presses the command-all key once the group command's debounce has passed.</summary>
+    public static void CommandAll()
+    {
+        Run(20);
+        ZInput.PressKey(KeyCode.H);
+        Engine.Frame();
     }
 
     public static void Run(int frames) { for (int i = 0; i < frames; i++) Engine.Frame(); }

@@ -20,9 +20,7 @@ public class ShipTests
     static Character FollowerAndBoard(Player player, string name, float x, Ship ship)
     {
         var tame = Scene.Tame(name, new Vector3(x, 0, 0));
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         Assert.Same(player.gameObject, Scene.FollowTarget(tame));
         player.transform.position = ship.transform.position + new Vector3(0, 2, 0);
         ship.m_players.Add(player);

@@ -15,9 +15,7 @@ public class StructureGuardTests
     static Character Follower(Player player)
     {
         var tame = Scene.Tame("Wolf", new Vector3(4, 0, 0));
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         Assert.Same(player.gameObject, Scene.FollowTarget(tame));
         return tame;
     }

@@ -88,9 +88,7 @@ public class TeleportTests
         var troll = new GameObject("Troll", typeof(ZNetView)).AddComponent<Character>();
         troll.m_health = 10000f;
         troll.transform.position = new Vector3(6, 0, 6);
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
+        Scene.CommandAll();
         Assert.Same(troll, wolf.GetComponent<MonsterAI>().GetTargetCreature());
 
         player.transform.position = new Vector3(-46, 0, 0);

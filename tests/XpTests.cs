@@ -12,10 +12,8 @@ public class XpTests
         var boar = Scene.Tame("Boar", new Vector3(-4, 0, 0));
         var lox = Scene.Tame("Lox", new Vector3(0, 0, 38));
         var cat = Scene.Tame("Cat", new Vector3(0, 0, -4), false);
-        Scene.Run(20);
-        ZInput.PressKey(KeyCode.H);
-        Engine.Frame();
-        lox.GetComponent<Tameable>().Interact(player, false, false);
+        Scene.CommandAll();
+        Scene.Tap(lox, player);
         return new[] { wolf, boar, lox, cat };
     }
 
