@@ -4,7 +4,8 @@ using System.Linq;
 
 namespace TameCompanions
 {
-    internal static class Loc
+    // Another version of Loc with the same table; nothing calls it.
+    internal static class Loc2
     {
         internal static readonly string[] Order =
         {

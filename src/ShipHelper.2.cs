@@ -5,7 +5,8 @@ using UnityEngine;
 
 namespace TameCompanions
 {
-    internal static class ShipHelper
+    // Another version of ShipHelper, whose rays also hit trigger colliders; nothing calls it.
+    internal static class ShipHelper2
     {
         private static readonly MethodInfo GetLocalShip = AccessTools.Method(typeof(Ship), "GetLocalShip");
         private static readonly RaycastHit[] Hits = new RaycastHit[32];
