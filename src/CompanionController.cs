@@ -654,7 +654,10 @@ namespace TameCompanions
                 if (!CompanionManager.AreaReady(leaderPos) && ++_snapWait <= 20) return;
                 _snapWait = 0;
                 zdo.Set(K_Snap, false);
+                // The wait above stands for TeleportBehind's own wait for the area, so it moves now.
+                _areaWait = 6;
                 TeleportBehind(leader);
+                _areaWait = 0;
                 return;
             }
 
