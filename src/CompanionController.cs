@@ -38,8 +38,8 @@ namespace TameCompanions
         /// <summary>
         /// Hashed forms of two key texts, for the hash-based ZDO reads in this class.
         /// </summary>
-        internal static readonly int H_Leader = "TC_Leader".GetStableHashCode();
-        private static readonly int H_DownLeft = "TC_DownLeft".GetStableHashCode();
+        internal static readonly int H_Leader = K_Leader.GetStableHashCode();
+        private static readonly int H_DownLeft = K_DownLeft.GetStableHashCode();
         internal const string K_DownLeft = "TC_DownLeft";
         /// <summary>
         /// Rewritten on every countdown step, so each stretch of network time is subtracted from

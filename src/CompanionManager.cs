@@ -315,8 +315,8 @@ namespace TameCompanions
             if (!pad) return Cfg.CommandAllKey.Value.ToString();
 
             bool hasMod = Cfg.CommandAllPadModifier.Value.ToString() != "None";
-            string main = TryPadGlyph("TC_HintMain", Cfg.CommandAllPad.Value);
-            string mod = hasMod ? TryPadGlyph("TC_HintMod", Cfg.CommandAllPadModifier.Value) : null;
+            string main = TryPadGlyph(TameCompanionsPlugin.HintMainName, Cfg.CommandAllPad.Value);
+            string mod = hasMod ? TryPadGlyph(TameCompanionsPlugin.HintModName, Cfg.CommandAllPadModifier.Value) : null;
             // Glyphs are used only if every needed button resolved to one. Otherwise both buttons
             // are shown as text, so glyphs and text are never mixed.
             if (main != null && (!hasMod || mod != null))
@@ -599,7 +599,7 @@ namespace TameCompanions
                     // before the new position, and ownership is then cleared to 0 so that no peer
                     // keeps a stale claim.
                     zdo.SetOwner(ZDOMan.GetSessionID());
-                    zdo.Set("TC_Snap", true);
+                    zdo.Set(CompanionController.K_Snap, true);
                     zdo.SetPosition(spot);
                     zdo.SetOwner(0L);
                 }

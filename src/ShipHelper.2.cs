@@ -18,7 +18,7 @@ namespace TameCompanions
         private static Ship ShipBelow(Vector3 pos, float maxDown)
         {
             int n = Physics.RaycastNonAlloc(pos + Vector3.up * 0.6f, Vector3.down, Hits,
-                maxDown + 0.6f, -5, QueryTriggerInteraction.Collide);
+                maxDown + 0.6f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {
                 if (Hits[i].collider == null) continue;
@@ -86,7 +86,7 @@ namespace TameCompanions
                     float a = ((shift + k) % 9) * 40f;
                     Vector3 off = Quaternion.AngleAxis(a, Vector3.up) * Vector3.forward * ring;
                     Vector3 origin = lp + off + Vector3.up * 2.5f;
-                    int n = Physics.RaycastNonAlloc(origin, Vector3.down, Hits, 5f, -5, QueryTriggerInteraction.Collide);
+                    int n = Physics.RaycastNonAlloc(origin, Vector3.down, Hits, 5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
                     bool found = false; RaycastHit best = default(RaycastHit);
                     for (int i = 0; i < n; i++)
                     {
@@ -99,7 +99,7 @@ namespace TameCompanions
                     if (!found) continue;
                     Vector3 spot = best.point + Vector3.up * 0.25f;
                     if (Physics.Linecast(best.point + Vector3.up * 0.3f, best.point + Vector3.up * 1.6f,
-                        -5, QueryTriggerInteraction.Collide)) continue;
+                        Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide)) continue;
                     bool free = false;
                     foreach (CompanionController o in CompanionController.All)
                         if (o != null && o != self && (o.transform.position - spot).sqrMagnitude < 1f) { free = true; break; }
