@@ -101,7 +101,7 @@ namespace TameCompanions
         static ConfigEntry<T> B<T>(string section, string key, T def, string desc, bool admin = true, AcceptableValueBase range = null)
         {
             string sync = admin ? " (Server-synced)" : " (Local only, not synced)";
-            return _c.Bind(section, key, def, new ConfigDescription(desc + sync, range, new System.Object[] { new ConfigurationManagerAttributes { IsAdminOnly = admin } }));
+            return _c.Bind(section, key, def, new ConfigDescription(desc + sync, range, new object[] { new ConfigurationManagerAttributes { IsAdminOnly = admin } }));
         }
 
         public static void Init(ConfigFile c)

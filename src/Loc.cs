@@ -20,7 +20,7 @@ namespace TameCompanions
         /// <summary>
         /// "Auto" followed by the fourteen languages, 15 entries in all.
         /// </summary>
-        internal static readonly string[] Options = Enumerable.ToArray(Enumerable.Concat(new[] { "Auto" }, Order));
+        internal static readonly string[] Options = new[] { "Auto" }.Concat(Order).ToArray();
 
         /// <summary>
         /// Each row holds one entry per Order language, in Order's order. Placeholders {0} and {1}

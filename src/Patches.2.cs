@@ -231,8 +231,8 @@ namespace TameCompanions
                 if (!Cfg.Enabled.Value || !Cfg.OnlyButcherKnifeKills.Value || hit == null) return;
                 Player p = Player.m_localPlayer;
                 if (p == null || __instance == null || __instance.IsPlayer() || !__instance.IsTamed()) return;
-                // Only the local player's own hits count, compared by reference as a Character.
-                if (hit.GetAttacker() != (Character)p) return;
+                // Only the local player's own hits count.
+                if (hit.GetAttacker() != p) return;
                 if (!CompanionManager.IsButcherKnife(p.GetCurrentWeapon())) return;
                 if (CompanionController.ByCharacter.TryGetValue(__instance, out CompanionController cc))
                     cc.NotifyButcher();

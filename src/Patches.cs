@@ -680,23 +680,22 @@ namespace TameCompanions
             bool any = false;
             // Extents over all active, measurable bars; zRef comes from the last such bar.
             float minY = float.MaxValue, minX = float.MaxValue, maxX = float.MinValue, zRef = 0f;
-            var corners = Corners;
             foreach (var f in _barFields)
             {
                 var c = f.GetValue(hud) as Component;
                 if (c == null || !c.gameObject.activeInHierarchy) continue;
                 var rt = c.transform as RectTransform;
                 if (rt == null) continue;
-                rt.GetWorldCorners(corners);
+                rt.GetWorldCorners(Corners);
                 // Leisten ohne messbare Breite werden nicht einbezogen.
-                if ((corners[3] - corners[0]).sqrMagnitude < 1e-8f) continue;
+                if ((Corners[3] - Corners[0]).sqrMagnitude < 1e-8f) continue;
                 any = true;
-                zRef = corners[0].z;
+                zRef = Corners[0].z;
                 for (int k = 0; k < 4; k++)
                 {
-                    if (corners[k].y < minY) minY = corners[k].y;
-                    if (corners[k].x < minX) minX = corners[k].x;
-                    if (corners[k].x > maxX) maxX = corners[k].x;
+                    if (Corners[k].y < minY) minY = Corners[k].y;
+                    if (Corners[k].x < minX) minX = Corners[k].x;
+                    if (Corners[k].x > maxX) maxX = Corners[k].x;
                 }
             }
             // `lossyScale` verrechnet alle Eltern-Skalierungen; Groesse und Abstand
@@ -723,9 +722,9 @@ namespace TameCompanions
         class Tint { public Component Img; public Color Orig; }
 
         // Sammelt alle Image-Komponenten unter der Lebensleiste samt Originalfarbe.
-        static System.Collections.Generic.List<Tint> Collect(object hud)
+        static List<Tint> Collect(object hud)
         {
-            var res = new System.Collections.Generic.List<Tint>();
+            var res = new List<Tint>();
             // Prefers the friendly fast bar; Images are matched by type name across all children,
             // including inactive ones.
             var fast = Fld(hud.GetType(), "m_healthFastFriendly") ?? Fld(hud.GetType(), "m_healthFast");
@@ -785,8 +784,8 @@ namespace TameCompanions
                 try { SetProp(lab, "horizontalOverflow", "Overflow"); } catch { }
                 try { SetProp(lab, "verticalOverflow", "Overflow"); } catch { }
                 try { SetProp(lab, "overflowMode", "Overflow"); } catch { }
-                try { SetProp(lab, "resizeTextForBestFit", (object)false); } catch { }
-                try { SetProp(lab, "enableAutoSizing", (object)false); } catch { }
+                try { SetProp(lab, "resizeTextForBestFit", false); } catch { }
+                try { SetProp(lab, "enableAutoSizing", false); } catch { }
                 try { SetProp(lab, "color", Color.white); } catch { }
             }
             if (!lab.gameObject.activeSelf) lab.gameObject.SetActive(true);
@@ -795,7 +794,7 @@ namespace TameCompanions
             int fs = Mathf.RoundToInt(Cfg.HudLabelSize.Value);
             if (st.Size != fs)
             {
-                try { SetProp(lab, "resizeTextForBestFit", (object)false); SetProp(lab, "enableAutoSizing", false); } catch { }
+                try { SetProp(lab, "resizeTextForBestFit", false); SetProp(lab, "enableAutoSizing", false); } catch { }
                 SetProp(lab, "fontSize", fs);
                 st.Size = fs;
             }
@@ -881,8 +880,8 @@ namespace TameCompanions
                 if (now - _cleanup > 30f)
                 {
                     _cleanup = now;
-                    System.Collections.Generic.List<Character> rm = null;
-                    foreach (var kv in States) if (kv.Key == null) { if (rm == null) rm = new System.Collections.Generic.List<Character>(); rm.Add(kv.Key); }
+                    List<Character> rm = null;
+                    foreach (var kv in States) if (kv.Key == null) { if (rm == null) rm = new List<Character>(); rm.Add(kv.Key); }
                     if (rm != null) foreach (var k in rm) States.Remove(k);
                 }
             }
@@ -903,7 +902,7 @@ namespace TameCompanions
             public Component Lab;
             public string Text = "";
             public int Size = -1;
-            public System.Collections.Generic.List<Tint> Tints;
+            public List<Tint> Tints;
             public bool Tinted;
             /// <summary>
             /// Time.unscaledTime of this hud's next refresh.

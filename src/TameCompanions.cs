@@ -146,9 +146,8 @@ namespace TameCompanions
                 }
             }
             if (_cntN <= 0 || _cntHidden) return;
-            string txt = _cntText; Vector2 textSize = _cntSize;
 
-            float w = textSize.x + 4f, h = textSize.y + 2f;
+            float w = _cntSize.x + 4f, h = _cntSize.y + 2f;
             float offX = Cfg.FollowerCountX.Value * refScale;
             float offY = Cfg.FollowerCountY.Value * refScale;
             string anchor = Cfg.FollowerCountAnchor.Value;
@@ -163,8 +162,8 @@ namespace TameCompanions
             Rect r = new Rect(rx, ry, w, h);
 
             // Schatten 1 px versetzt, darüber der Text
-            GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), txt, _shadow);
-            GUI.Label(r, txt, _style);
+            GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), _cntText, _shadow);
+            GUI.Label(r, _cntText, _style);
         }
 
         // True wenn Valheims Hud fehlt oder sein Root-Objekt inaktiv ist.
@@ -220,7 +219,7 @@ namespace TameCompanions
             {
                 // Typ in allen geladenen Assemblies suchen.
                 Type g = null;
-                foreach (System.Reflection.Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     g = asm.GetType("UnityEngine.InputSystem.Gamepad", false);
                     if (g != null) break;
