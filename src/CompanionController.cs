@@ -213,8 +213,8 @@ namespace TameCompanions
             // Example: DownedSeconds 60, reduction 0.2 per star, level 3 gives 2 stars, factor 0.6
             // and 36 s. With 5 stars, 1 - 1.0 = 0 is raised to 0.3, giving 18 s.
             float factor = Mathf.Max(0.3f, 1f - Cfg.DownedStarReduction.Value * stars);
-            float acc = Cfg.DownedSeconds.Value * factor;
-            zdo.Set(K_DownLeft, acc);
+            float downSeconds = Cfg.DownedSeconds.Value * factor;
+            zdo.Set(K_DownLeft, downSeconds);
             zdo.Set(K_DownStamp, NowMs());
             Ch.SetHealth(1f);
             CompanionManager.SetAlerted(Ai, false);

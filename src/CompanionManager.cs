@@ -593,8 +593,8 @@ namespace TameCompanions
                     // m, i=1 gives 137.5° at 1.2 m, and from i=8 the radius stays capped at 2.5 m.
                     // Each spot is 0.5 m above the player position.
                     float angle = i * 137.5f;
-                    float dist2 = Mathf.Min(1.0f + 0.2f * i, 2.5f);
-                    Vector3 spot = pos + Quaternion.AngleAxis(angle, Vector3.up) * Vector3.forward * dist2 + Vector3.up * 0.5f;
+                    float radius = Mathf.Min(1.0f + 0.2f * i, 2.5f);
+                    Vector3 spot = pos + Quaternion.AngleAxis(angle, Vector3.up) * Vector3.forward * radius + Vector3.up * 0.5f;
                     // Ownership is taken so this server may write the ZDO, the snap flag is set
                     // before the new position, and ownership is then cleared to 0 so that no peer
                     // keeps a stale claim.

@@ -756,8 +756,8 @@ namespace TameCompanions
 
             // The label shows only when the mod and ShowHudLabel are on and the character is
             // tamed; an empty HudLabel hides it as well.
-            bool classic = (Cfg.Enabled.Value && Cfg.ShowHudLabel.Value) && tamed;
-            string want = classic ? c.HudLabel() : "";
+            bool show = Cfg.Enabled.Value && Cfg.ShowHudLabel.Value && tamed;
+            string want = show ? c.HudLabel() : "";
             var lab = st.Lab;
 
             if (want.Length == 0)

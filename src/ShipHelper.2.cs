@@ -100,10 +100,10 @@ namespace TameCompanions
                     Vector3 spot = best.point + Vector3.up * 0.25f;
                     if (Physics.Linecast(best.point + Vector3.up * 0.3f, best.point + Vector3.up * 1.6f,
                         Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide)) continue;
-                    bool free = false;
+                    bool taken = false;
                     foreach (CompanionController o in CompanionController.All)
-                        if (o != null && o != self && (o.transform.position - spot).sqrMagnitude < 1f) { free = true; break; }
-                    if (free) continue;
+                        if (o != null && o != self && (o.transform.position - spot).sqrMagnitude < 1f) { taken = true; break; }
+                    if (taken) continue;
                     pos = spot;
                     return true;
                 }
