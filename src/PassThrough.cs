@@ -194,7 +194,7 @@ namespace TameCompanions
             Vector3 pos = _c.transform.position;
             // The 14 m reach is wider than the 8 m scan, so players just outside the trigger range
             // are already ghosted.
-            const float r2 = 196f; // 14 * 14
+            const float r2 = ApplyRange * ApplyRange;
             List<Player> all = Player.GetAllPlayers();
             for (int i = 0; i < all.Count; i++)
             {
@@ -238,8 +238,8 @@ namespace TameCompanions
                 {
                     if (pc == null) continue;
                     Bounds pb = pc.bounds;
-                    // Expand grows the total size, so 0.6 adds 0.3 on each side.
-                    pb.Expand(0.6f);
+                    // Expand grows the total size, so twice the margin adds the margin on each side.
+                    pb.Expand(OverlapMargin * 2f);
                     for (int o = 0; o < _own.Count; o++)
                     {
                         Collider mine = _own[o];
